@@ -1,0 +1,10 @@
+namespace Belnonia.Agent.Enums
+{
+    public enum PlatformType
+    {
+        UNKNOWN,
+        WINDOWS,
+        LINUX,
+        OSX
+    }
+}

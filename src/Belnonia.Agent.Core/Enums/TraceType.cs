@@ -1,0 +1,9 @@
+namespace Belnonia.Agent.Enums
+{
+    public enum TraceType
+    {
+        APP = 0,
+        WEBAPP = 1,
+        ASYNC = 2
+    }
+}

@@ -1,0 +1,12 @@
+namespace Belnonia.Agent.Logging
+{
+    public enum LogLevel
+    {
+        Trace,
+        Debug,
+        Info,
+        Warn,
+        Error,
+        Fatal
+    }
+}

@@ -1,0 +1,11 @@
+namespace Belnonia.Agent.Resolvers
+{
+    public interface IDirectoryResolver
+    {
+        string ResolveAgentLogOutputDirectory();
+
+        string ResolveAgentTraceOutputDirectory();
+
+        string ResolveAgentWorkingDirectory();
+    }
+}

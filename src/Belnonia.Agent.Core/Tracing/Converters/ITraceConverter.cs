@@ -1,0 +1,7 @@
+namespace Belnonia.Agent.Tracing.Converters
+{
+    public interface ITraceConverter
+    {
+        ITrace Convert(ITraceContext ctx);
+    }
+}

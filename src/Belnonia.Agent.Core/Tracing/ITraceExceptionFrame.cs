@@ -1,0 +1,7 @@
+namespace Belnonia.Agent.Tracing
+{
+    public interface ITraceExceptionFrame
+    {
+        string Method { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using Belnonia.Agent.Tracing;
+
+namespace Belnonia.Agent.Writers
+{
+    public interface ITraceWriter : IWriter
+    {
+        void Write(string id, ITrace obj);
+    }
+}

@@ -1,0 +1,34 @@
+using Belnonia.Agent.Logging;
+using Belnonia.Agent.Tracing.Props;
+using System;
+using Belnonia.Agent.FastMember;
+
+namespace Belnonia.Agent.Wrappers.Database
+{
+    public class PostgreSQLWrapper : WrapperBase
+    {
+        public static void Execute_Begin(string className, string methodName, object arg)
+        {
+            try
+            {
+                if (EnableDebugging)
+                {
+                    AgentLog.Debug("Execute_Begin - " + className + "." + methodName);
+                }
+
+                var span = GenericSpanAdapter.BeginSpan(className, methodName);
+                Category.Set(span, "PostgreSQL");
+
+                if (arg != null)
+                {
+                    var queryText = (string)ObjectAccessor.Create(arg)["CommandText"];
+                    SqlCommand.Set(span, queryText);
+                }
+            }
+            catch (Exception ex)
+            {
+                AgentLog.Error("#PostgreSQLWrapper #Execute_Begin Error getting property", ex);
+            }
+        }
+    }
+}
