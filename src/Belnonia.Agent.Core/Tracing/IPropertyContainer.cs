@@ -7,6 +7,6 @@ namespace Belnonia.Agent.Tracing
         Dictionary<string, string> props { get; set; }
 
         IPropertyContainer ExtractProperties();
-        void InjectProperties(IPropertyContainer cont, bool overwrite);
+        void InjectProperties(IPropertyContainer cont, bool overwrite = false);
     }
 }

@@ -1,6 +1,6 @@
 using System;
 using Belnonia.Agent.Logging;
-using Belnonia.Agent.Tracing.Props;
+using static Belnonia.Agent.Tracing.Props;
 using Belnonia.Agent.FastMember;
 
 namespace Belnonia.Agent.Wrappers.Database

@@ -1,5 +1,5 @@
 using Belnonia.Agent.Logging;
-using Belnonia.Agent.Tracing.Props;
+using static Belnonia.Agent.Tracing.Props;
 using System;
 using Belnonia.Agent.FastMember;
 

@@ -2,7 +2,7 @@ using Belnonia.Agent.Configuration;
 using Belnonia.Agent.Logging;
 using Belnonia.Agent.Tracing;
 using Belnonia.Agent.Tracing.Contexts;
-using Belnonia.Agent.Tracing.Props;
+using static Belnonia.Agent.Tracing.Props;
 using Belnonia.Agent.Wrappers;
 using System;
 using Belnonia.Agent.FastMember;

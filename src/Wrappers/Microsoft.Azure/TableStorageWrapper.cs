@@ -1,6 +1,6 @@
 using Belnonia.Agent.FastMember;
 using Belnonia.Agent.Logging;
-using Belnonia.Agent.Tracing.Props;
+using static Belnonia.Agent.Tracing.Props;
 using Belnonia.Agent.Wrappers;
 using System;
 using System.Diagnostics;

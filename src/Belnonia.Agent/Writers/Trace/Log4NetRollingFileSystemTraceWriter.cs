@@ -6,7 +6,6 @@ using log4net.Appender;
 using log4net.Config;
 using log4net.Core;
 using log4net.Layout;
-using Belnonia.Agent.Logging;
 using Belnonia.Agent.Serialization;
 using Belnonia.Agent.Tracing;
 

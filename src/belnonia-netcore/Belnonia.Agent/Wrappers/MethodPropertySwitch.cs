@@ -1,4 +1,5 @@
 using Belnonia.Agent.Tracing;
+using System;
 using System.Collections.Generic;
 
 namespace Belnonia.Agent.Wrappers
@@ -15,7 +16,7 @@ namespace Belnonia.Agent.Wrappers
             public bool IsIgnored;
         }
 
-        static Dictionary<string, MethodProps> _Methods = new Dictionary<string, MethodProps>()
+        static Dictionary<string, MethodProps> _Methods = new Dictionary<string, MethodProps>(StringComparer.OrdinalIgnoreCase)
         {
             { "Npgsql.NpgsqlCommand.Prepare", new MethodProps { Category = "Database", SubCategory = "SQL", ComponentCategory = "PostgreSql", ComponentDetail = "PostgreSql Query", IsIgnored = true } },
             { "Npgsql.NpgsqlCommand.PrepareAsync", new MethodProps { Category = "Database", SubCategory = "SQL", ComponentCategory = "PostgreSql", ComponentDetail = "PostgreSql Query", IsIgnored = true } },

@@ -50,7 +50,7 @@ namespace Belnonia.Agent.Tracing
         /// </summary>
         /// <param name="sourceContainer">Parent property container</param>
         /// <param name="overwrite">Should overwrite existing container properties</param>
-        public void InjectProperties(IPropertyContainer sourceContainer, bool overwrite)
+        public void InjectProperties(IPropertyContainer sourceContainer, bool overwrite = false)
         {
             if (sourceContainer?.props == null || sourceContainer.props.Count == 0) return;
 

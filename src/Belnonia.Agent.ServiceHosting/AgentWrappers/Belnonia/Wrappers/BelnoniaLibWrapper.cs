@@ -87,7 +87,7 @@ namespace Belnonia.Agent.Wrappers.Belnonia
             try
             {
                 string transactionId = ReflectionHelper.GetFieldValueAsString(profileTracer, "_transactionId");
-                var span = BelnoniaTracer.CloseSpan(className, methodName, asyncMode: true);
+                var span = BelnoniaTracer.CloseSpan(className, methodName, async: true);
                 Props.Info.Set(span, transactionId);
             }
             catch (Exception ex)

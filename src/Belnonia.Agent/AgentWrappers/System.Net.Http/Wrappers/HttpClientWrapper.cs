@@ -56,7 +56,7 @@ namespace Belnonia.Agent.Wrappers.Microsoft.Http
                 if (task == null)
                     return;
 
-                var span = BelnoniaTracer.CloseSpan(className, methodName, asyncMode: true, asyncTask: task);
+                var span = BelnoniaTracer.CloseSpan(className, methodName, async: true, task: task);
 
                 // Go ahead and set some general properties at this point and see what we need to continue based on the
                 // response type, which we will see in the next continuation.
