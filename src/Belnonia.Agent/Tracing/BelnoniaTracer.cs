@@ -43,6 +43,8 @@ namespace Belnonia.Agent.Tracing
                 spanWriter = new FileSystemSpanWriter(new JsonDotNetSerializer(), @"C:\ProgramData\Belnonia\Agent\Spans");
             }
 
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(FirstChanceExceptionListener).TypeHandle);
+
             return CallContextManager.CreateContext(_settings, _traceConverter, _traceWriter, _exceptionConverter, spanWriter);
         }
 

@@ -16,7 +16,9 @@ namespace Belnonia.Agent.Tracing.Converters
 
         private static readonly List<ITraceConverterComponent> DefaultOrderedComponents = new List<ITraceConverterComponent>()
                                                                                               {
-                                                                                                  new ExceptionProcessorComponent()
+                                                                                                  new ExceptionProcessorComponent(),
+                                                                                                  new HttpClientFrameCleanupComponent(),
+                                                                                                  new MvcCoreDiagnosticSourceActionsComponent()
                                                                                               };
 
         public CompositeTreeTraceConverter(IBelnoniaAgentSettings settings, List<ITraceConverterComponent> components = null)
