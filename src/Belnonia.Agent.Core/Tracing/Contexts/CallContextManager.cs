@@ -44,7 +44,7 @@ namespace Belnonia.Agent.Tracing.Contexts
                 spanWriter = null;
             }
 
-            return CreateContextImpl(settings, traceConverter, traceWriter, exceptionConverter);
+            return CreateContextImpl(settings, traceConverter, traceWriter, exceptionConverter, spanWriter);
         }
 
         public static ITraceContext GetContext()
