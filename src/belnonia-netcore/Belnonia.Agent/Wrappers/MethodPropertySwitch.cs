@@ -47,6 +47,8 @@ namespace Belnonia.Agent.Wrappers
             { "Esp.SqlCache.CachedDbOperator.SqlCacheDataReaderImpl.ExecSqlCacheQuery", new MethodProps { IsIgnored = true } },
             { "Esp.SqlCache.CachedDbOperator.SqlCacheDataReaderImpl.ExecNonQuery", new MethodProps { IsIgnored = true } },
             { "Esp.SqlCache.CachedDbOperator.SqlCacheDataReaderImpl.IntExecSqlCacheQuery", new MethodProps { IsIgnored = true } },
+
+            { "System.Net.Http.HttpClient.GetStringAsyncCore", new MethodProps { PrimaryMethod = "System.Net.Http.HttpClient.GetStringAsync" } },
         };
 
 

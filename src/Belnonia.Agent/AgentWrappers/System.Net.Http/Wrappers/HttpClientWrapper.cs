@@ -3,6 +3,7 @@ using System.Reflection;
 using Belnonia.Agent.FastMember;
 using Belnonia.Agent.Reflection;
 using Belnonia.Agent.Tracing;
+using Belnonia.Agent.Tracing.Contexts;
 
 namespace Belnonia.Agent.Wrappers.Microsoft.Http
 {
@@ -56,14 +57,14 @@ namespace Belnonia.Agent.Wrappers.Microsoft.Http
                 if (task == null)
                     return;
 
-                var span = BelnoniaTracer.CloseSpan(className, methodName, async: true, task: task);
-
                 // Go ahead and set some general properties at this point and see what we need to continue based on the
                 // response type, which we will see in the next continuation.
                 if (task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
                 {
                     if (EnableDebugging)
                         Logging.AgentLog.Debug(string.Format("HttpClientWrapper SendAsync_End - method already completed - {0}.{1} - Status: {2} - TaskID: {3} - Thread: {4}", className, methodName, task.Status, task.Id, System.Threading.Thread.CurrentThread.ManagedThreadId));
+
+                    var span = BelnoniaTracer.CloseSpan(className, methodName, async: true, task: task);
 
                     //Execute
                     SendAsync_End_TaskCompletion(className, methodName, task, span);
@@ -74,11 +75,16 @@ namespace Belnonia.Agent.Wrappers.Microsoft.Http
                         Logging.AgentLog.Debug(string.Format("HttpClientWrapper SendAsync_End - method returning - {0}.{1} - Status: {2} - TaskID: {3} - Thread: {4}", className, methodName, task.Status, task.Id, System.Threading.Thread.CurrentThread.ManagedThreadId));
 
                     //This must be attached to the parent and keep it open so it shows up in traces
-                    task.ContinueWith((t) =>
+                    var ctx = CallContextManager.GetContext();
+                    var span = ctx?.GetSpans().FindLast(x => !x.IsClosed && x.Call == className + "." + methodName);
+                    var continuation = task.ContinueWith((t) =>
                     {
                         SendAsync_End_TaskCompletion(className, methodName, task, span);
-
+                        BelnoniaTracer.CloseSpan(className, methodName, async: true);
                     }, System.Threading.Tasks.TaskContinuationOptions.AttachedToParent);
+
+                    ctx?.AddTask(task);
+                    ctx?.AddTask(continuation);
 
                 }
             }
