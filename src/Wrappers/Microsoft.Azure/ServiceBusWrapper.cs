@@ -95,7 +95,7 @@ namespace Belnonia.Agent.Wrappers.Microsoft.Azure
                     // Microsoft.Azure.ServiceBus.MessagingFactory - reference via MessageSender (and QueueClient)
                     object messageFactory = accessor["MessagingFactory"];
                     var messageFactoryAccessor = ObjectAccessor.Create(messageFactory);
-                    var host = (string)messageFactoryAccessor["Address"];
+                    var host = messageFactoryAccessor["Address"]?.ToString();
 
                     Info.Set(span, queueName);
                     HostName.Set(span, host);
