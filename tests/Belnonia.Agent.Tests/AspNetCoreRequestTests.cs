@@ -1,6 +1,12 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
+using Belnonia.Agent.Tracing.Contexts;
 using Belnonia.Agent.Wrappers;
+using Belnonia.Agent.Wrappers.Microsoft.AspNetCore;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Belnonia.Agent.Tests
@@ -25,6 +31,23 @@ namespace Belnonia.Agent.Tests
             var inner = Assert.Single(trace["stacks"]);
             Assert.Equal("Shop.Controllers.HomeController.Index", (string)inner["call"]);
             Assert.True((decimal)trace["reqEnd"] >= (decimal)trace["reqBegin"]);
+        }
+
+        [Fact]
+        public void RequestStillRunningAtTheEndIsWrittenOnceItsTaskCompletes()
+        {
+            var request = new TaskCompletionSource();
+            string requestId = TraceFolder.BeginRequest();
+            GenericWrapper.InstrumentMethodBegin("Shop.Controllers.HomeController", "Index");
+            GenericWrapper.InstrumentMethodEnd("Shop.Controllers.HomeController", "Index");
+            AspNetCoreWrapper.HostingApplication_ProcessRequestAsync_End(TraceFolder.Hosting, "ProcessRequestAsync", request.Task);
+            Assert.Null(TraceFolder.FindTrace(requestId));
+
+            request.SetResult();
+
+            var trace = TraceFolder.WaitForTrace(requestId);
+            Assert.Equal("WEBAPP", (string)trace["props"]["TRACETYPE"]);
+            Assert.Equal("Shop.Controllers.HomeController.Index", (string)Assert.Single(trace["stacks"])["call"]);
         }
 
         [Fact]
@@ -61,6 +84,28 @@ namespace Belnonia.Agent.Tests
             Assert.Equal("Shop.Controllers.HomeController.Index", (string)trace["props"]["INFO"]);
             var frame = Assert.Single(trace["stacks"]);
             Assert.Equal("Request cleanup", (string)frame["call"]);
+        }
+
+        [Fact]
+        public async Task UseMvcAddsTheMiddlewareThatTracesEachRequest()
+        {
+            TraceFolder.Use();
+            var app = new ApplicationBuilder(new ServiceCollection().BuildServiceProvider());
+            AspNetCoreWrapper.Builder_UseMvc("Microsoft.AspNetCore.Builder.MvcApplicationBuilderExtensions", "UseMvc", app);
+            string requestId = null;
+            app.Run(context =>
+            {
+                requestId = CallContextManager.GetRequestId();
+                GenericWrapper.InstrumentMethodBegin("Shop.Controllers.HomeController", "Index");
+                GenericWrapper.InstrumentMethodEnd("Shop.Controllers.HomeController", "Index");
+                return Task.CompletedTask;
+            });
+
+            await app.Build()(new DefaultHttpContext());
+
+            var trace = TraceFolder.FindTrace(requestId);
+            Assert.Equal("Belnonia.Agent.Middleware.BelnoniaMiddleware.Invoke", (string)trace["call"]);
+            Assert.Equal("Shop.Controllers.HomeController.Index", (string)Assert.Single(trace["stacks"])["call"]);
         }
 
         private static void ThrowCatalogOffline()

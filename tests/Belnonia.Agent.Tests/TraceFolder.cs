@@ -65,6 +65,18 @@ namespace Belnonia.Agent.Tests
             return null;
         }
 
+        /// <summary>The trace line for <paramref name="requestId"/>, once the agent has written it.</summary>
+        public static JObject WaitForTrace(string requestId)
+        {
+            JObject trace = null;
+            for (int i = 0; i < 100 && (trace = FindTrace(requestId)) == null; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+
+            return trace;
+        }
+
         /// <summary>Every frame of <paramref name="trace"/> whose call is <paramref name="call"/>.</summary>
         public static JObject[] Frames(JObject trace, string call)
         {

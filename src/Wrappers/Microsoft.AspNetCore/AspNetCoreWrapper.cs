@@ -131,7 +131,7 @@ namespace Belnonia.Agent.Wrappers.Microsoft.AspNetCore
 
             try
             {
-                BelnoniaTracer.CloseSpan(className, methodName, true);
+                BelnoniaTracer.CloseSpan(className, methodName);
                 BelnoniaTracer.Finish();
             }
             catch (Exception exc)
