@@ -2,6 +2,7 @@ using System;
 using Belnonia.Agent.Configuration;
 using Belnonia.Agent.FastMember;
 using Belnonia.Agent.Tracing;
+using Belnonia.Agent.Tracing.Contexts;
 using Belnonia.Agent.Logging;
 
 namespace Belnonia.Agent.Wrappers.Belnonia
@@ -68,13 +69,17 @@ namespace Belnonia.Agent.Wrappers.Belnonia
                 }
                 else
                 {
-                    task.ContinueWith(
+                    var continuation = task.ContinueWith(
                         (t) => 
                         {
                             ExecAsync_End_CompleteTask(className, methodName, profileTracer);
                         }, 
                         System.Threading.Tasks.TaskContinuationOptions.AttachedToParent
                     );
+
+                    var ctx = CallContextManager.GetContext();
+                    ctx?.AddTask(task);
+                    ctx?.AddTask(continuation);
                 }
             }
         }
