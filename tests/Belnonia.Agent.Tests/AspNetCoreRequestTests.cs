@@ -51,6 +51,45 @@ namespace Belnonia.Agent.Tests
         }
 
         [Fact]
+        public void MvcActionHooksPutTheRequestDetailsOnTheTraceRoot()
+        {
+            var http = new DefaultHttpContext();
+            http.Request.Scheme = "https";
+            http.Request.Host = new HostString("shop.example");
+            http.Request.Path = "/cart/7";
+            http.Request.Method = "POST";
+
+            string requestId = TraceFolder.BeginRequest();
+            AspNetCoreWrapper.MvcCoreDiagnosticSourceExtensions_BeforeAction_Begin(Mvc, "BeforeAction", null, http, null);
+            GenericWrapper.InstrumentMethodEnd(Mvc, "BeforeAction");
+            GenericWrapper.InstrumentMethodBegin("Shop.Controllers.CartController", "Add");
+            GenericWrapper.InstrumentMethodEnd("Shop.Controllers.CartController", "Add");
+            http.Response.StatusCode = 201;
+            AspNetCoreWrapper.MvcCoreDiagnosticSourceExtensions_AfterAction_Begin(Mvc, "AfterAction", null, http, null);
+            GenericWrapper.InstrumentMethodEnd(Mvc, "AfterAction");
+            TraceFolder.EndRequest();
+
+            var trace = TraceFolder.FindTrace(requestId);
+            var props = trace["props"];
+            Assert.Equal("shop.example", (string)props["HOST_NAME"]);
+            Assert.Equal("/cart/7", (string)props["APPLICATION_PATH"]);
+            Assert.Equal("POST", (string)props["METHOD"]);
+            Assert.Equal("https://shop.example/cart/7", (string)props["URL"]);
+            Assert.Equal("201", (string)props["STATUS"]);
+            Assert.Equal("Shop.Controllers.CartController.Add", (string)Assert.Single(trace["stacks"])["call"]);
+        }
+
+        [Fact]
+        public void LoneHostingSpanWithoutApplicationPathIsNotWritten()
+        {
+            string requestId = TraceFolder.BeginRequest();
+            Assert.True(CallContextManager.GetContext().ShouldIgnoreTrace());
+            TraceFolder.EndRequest();
+
+            Assert.Null(TraceFolder.FindTrace(requestId));
+        }
+
+        [Fact]
         public void ExceptionCaughtInAnInnerMethodIsInTheTrace()
         {
             string requestId = TraceFolder.BeginRequest();
@@ -106,6 +145,46 @@ namespace Belnonia.Agent.Tests
             var trace = TraceFolder.FindTrace(requestId);
             Assert.Equal("Belnonia.Agent.Middleware.BelnoniaMiddleware.Invoke", (string)trace["call"]);
             Assert.Equal("Shop.Controllers.HomeController.Index", (string)Assert.Single(trace["stacks"])["call"]);
+        }
+
+        [Fact]
+        public void RethrownExceptionReplacesItsLessPreciseRecordButAnotherMessageIsKept()
+        {
+            string requestId = TraceFolder.BeginRequest();
+            GenericWrapper.InstrumentMethodBegin("Shop.Services.Catalog", "Load");
+            try
+            {
+                RethrowCatalogOffline();
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            try
+            {
+                throw new TimeoutException("catalog slow");
+            }
+            catch (TimeoutException)
+            {
+            }
+            GenericWrapper.InstrumentMethodEnd("Shop.Services.Catalog", "Load");
+            TraceFolder.EndRequest();
+
+            var exceptions = TraceFolder.FindTrace(requestId)["exceptions"];
+            Assert.Equal(2, exceptions.Count());
+            var offline = Assert.Single(exceptions, e => ((string)e["Exception"]).EndsWith("catalog offline"));
+            Assert.Contains(offline["Frames"], f => ((string)f["Method"]).Contains(nameof(RethrowCatalogOffline)));
+        }
+
+        private static void RethrowCatalogOffline()
+        {
+            try
+            {
+                ThrowCatalogOffline();
+            }
+            catch (InvalidOperationException)
+            {
+                throw;
+            }
         }
 
         private static void ThrowCatalogOffline()
