@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
 using Belnonia.Agent.Configuration;
+using Belnonia.Agent.Tracing.Contexts;
 using Belnonia.Agent.Wrappers;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -35,6 +37,76 @@ namespace Belnonia.Agent.Tests
             var inner = spans.Single(s => (string)s["Call"] == "Shop.Controllers.HomeController.Index");
             Assert.Equal(TraceFolder.Hosting + ".ProcessRequestAsync", (string)inner["props"]["DEBUG_PARENT"]);
             Assert.Equal(2, spans.Count);
+        }
+
+        [Fact]
+        public void DisableTracingCreatesNoContextAndWritesNothing()
+        {
+            string requestId = WithSettings(new BelnoniaAgentSettings { DisableTracing = true }, () =>
+            {
+                string id = TraceFolder.BeginRequest();
+                Assert.Null(CallContextManager.GetContext());
+                TraceFolder.EndRequest();
+                return id;
+            });
+
+            Assert.Null(TraceFolder.FindTrace(requestId));
+        }
+
+        [Fact]
+        public void DisableTraceOutputTracesButWritesNothing()
+        {
+            string requestId = WithSettings(new BelnoniaAgentSettings { DisableTraceOutput = true }, () => TraceRequest("Shop.Controllers.HomeController.Index"));
+
+            Assert.Null(TraceFolder.FindTrace(requestId));
+        }
+
+        [Fact]
+        public void KeepIgnoredFramesKeepsAnIgnoredSpanInTheTrace()
+        {
+            string requestId = WithSettings(new BelnoniaAgentSettings { KeepIgnoredFrames = true }, () => TraceRequest("System.Net.Security.SslStream.AuthenticateAsClient"));
+
+            var frame = Assert.Single(TraceFolder.FindTrace(requestId)["stacks"]);
+            Assert.Equal("System.Net.Security.SslStream.AuthenticateAsClient", (string)frame["call"]);
+            Assert.Equal("true", (string)frame["props"]["IGNORED"]);
+        }
+
+        [Fact]
+        public void MaximumFrameCountTruncatesTheTrace()
+        {
+            string requestId = WithSettings(new BelnoniaAgentSettings { MaximumFrameCount = 2 }, () => TraceRequest("Shop.A.One", "Shop.A.Two", "Shop.A.Three"));
+
+            var trace = TraceFolder.FindTrace(requestId);
+            Assert.Equal(new[] { "Shop.A.One", "Shop.A.Two", "Maximum Frame Count Reached - Trace Truncated" }, trace["stacks"].Select(f => (string)f["call"]));
+            Assert.Equal("true", (string)trace["props"]["TRUNCATED"]);
+        }
+
+        private static string WithSettings(BelnoniaAgentSettings settings, Func<string> request)
+        {
+            var saved = AgentConfig.Settings;
+            AgentConfig.Settings = settings;
+            try
+            {
+                return request();
+            }
+            finally
+            {
+                AgentConfig.Settings = saved;
+            }
+        }
+
+        /// <summary>A traced request whose inner calls are begun and ended one after another.</summary>
+        private static string TraceRequest(params string[] calls)
+        {
+            string requestId = TraceFolder.BeginRequest();
+            foreach (string call in calls)
+            {
+                int dot = call.LastIndexOf('.');
+                GenericWrapper.InstrumentMethodBegin(call.Substring(0, dot), call.Substring(dot + 1));
+                GenericWrapper.InstrumentMethodEnd(call.Substring(0, dot), call.Substring(dot + 1));
+            }
+            TraceFolder.EndRequest();
+            return requestId;
         }
     }
 }
