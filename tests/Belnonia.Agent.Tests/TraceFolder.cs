@@ -42,6 +42,22 @@ namespace Belnonia.Agent.Tests
             Wrappers.Microsoft.AspNetCore.AspNetCoreWrapper.HostingApplication_ProcessRequestAsync_End(Hosting, "ProcessRequestAsync", System.Threading.Tasks.Task.CompletedTask);
         }
 
+        /// <summary>
+        /// Traces a request in which each wrapper call begins a span that the host then ends with
+        /// Wrappers.GenericWrapper.InstrumentMethodEnd, and returns the props of each top-level frame.
+        /// </summary>
+        public static JToken[] TraceWrapperCalls(params (string ClassName, string MethodName, Action Begin)[] calls)
+        {
+            string requestId = BeginRequest();
+            foreach (var call in calls)
+            {
+                call.Begin();
+                Wrappers.GenericWrapper.InstrumentMethodEnd(call.ClassName, call.MethodName);
+            }
+            EndRequest();
+            return FindTrace(requestId)["stacks"].Select(f => f["props"]).ToArray();
+        }
+
         /// <summary>The trace line written for <paramref name="requestId"/>, or null.</summary>
         public static JObject FindTrace(string requestId)
         {
