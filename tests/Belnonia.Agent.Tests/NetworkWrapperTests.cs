@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using Belnonia.Agent.Logging;
 using Belnonia.Agent.Wrappers;
 using Belnonia.Agent.Wrappers.Microsoft;
 using Xunit;
@@ -57,7 +56,7 @@ namespace Belnonia.Agent.Tests
             LoggingWebRequestWrapper.ReadStartNextRequest_Begin(WebRequest, method, null);
             LoggingWebRequestWrapper.ParseResponseData_Begin(WebRequest, method, null);
 
-            var lines = File.ReadAllLines(Path.Combine(TraceFolder.Path, AgentLog.FileName)).Where(l => l.Contains(method)).ToArray();
+            var lines = File.ReadAllLines(Path.Combine(TraceFolder.Path, "belnonia-agent.txt")).Where(l => l.Contains(method)).ToArray();
             Assert.Equal(HttpBegins.Length, lines.Length);
             Assert.All(lines, l => Assert.Contains(" Debug (", l));
             Assert.EndsWith("ParseResponseData_Begin - " + WebRequest + "." + method, lines.Last());

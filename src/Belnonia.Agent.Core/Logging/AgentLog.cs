@@ -13,7 +13,7 @@ namespace Belnonia.Agent.Logging
         /// <summary>
         /// Name of the agent log file; it has no '#' so it is never taken for a trace file (&lt;host&gt;#&lt;pid&gt;.log).
         /// </summary>
-        public const string FileName = "belnonia-agent.txt";
+        private const string FileName = "belnonia-agent.txt";
 
         private static readonly object WriteLock = new object();
 

@@ -1,4 +1,3 @@
-using System;
 using System.Reflection;
 
 namespace Belnonia.Agent.Reflection
@@ -12,7 +11,7 @@ namespace Belnonia.Agent.Reflection
 
         private ObjectMethodExecutor(MethodInfo methodInfo)
         {
-            _methodInfo = methodInfo ?? throw new ArgumentNullException(nameof(methodInfo));
+            _methodInfo = methodInfo;
         }
 
         /// <summary>
