@@ -37,6 +37,21 @@ namespace Belnonia.Agent.Tests
         }
 
         [Fact]
+        public void PendingSendAsyncCancelledWhileTheRequestEndsIsClosedAndTheTraceWritten()
+        {
+            var send = new TaskCompletionSource<HttpResponseMessage>();
+            string requestId = TraceFolder.BeginRequest();
+            HttpClientWrapper.SendAsync_Begin(HttpClient, "SendAsync");
+            HttpClientWrapper.SendAsync_End(HttpClient, "SendAsync", send.Task);
+            // the send times out while the request's end waits for it
+            _ = Task.Delay(300).ContinueWith(_ => send.SetCanceled());
+            TraceFolder.EndRequest();
+
+            var frame = Assert.Single(TraceFolder.FindTrace(requestId)["stacks"]);
+            Assert.Equal(HttpClient + ".SendAsync", (string)frame["call"]);
+        }
+
+        [Fact]
         public void StateMachineEndClosesOnlyThePrimaryMethodItIsListedFor()
         {
             TraceFolder.BeginRequest();

@@ -101,7 +101,7 @@ namespace Belnonia.Agent.Wrappers.Microsoft.Http
                 Logging.AgentLog.Debug(string.Format("HttpClientWrapper SendAsync_End_TaskCompletion - {0}.{1} - Status: {2} - TaskID: {3} - Thread: {4}", className, methodName, task.Status, task.Id, System.Threading.Thread.CurrentThread.ManagedThreadId));
 
             object value = null;
-            if (task.Status != System.Threading.Tasks.TaskStatus.Faulted || task.Exception == null)
+            if (task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
             {
                 //Success
                 //We are following the thread allowing it to continue so we don't block this user thread
