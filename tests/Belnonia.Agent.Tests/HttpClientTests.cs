@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -49,6 +50,20 @@ namespace Belnonia.Agent.Tests
 
             var frame = Assert.Single(TraceFolder.FindTrace(requestId)["stacks"]);
             Assert.Equal(HttpClient + ".SendAsync", (string)frame["call"]);
+        }
+
+        [Fact]
+        public void PendingSendsPastTheSixtySecondWaitStillLetTheTraceBeWritten()
+        {
+            string requestId = TraceFolder.BeginRequest();
+            for (int i = 0; i < 50; i++)
+            {
+                HttpClientWrapper.SendAsync_Begin(HttpClient, "SendAsync");
+                HttpClientWrapper.SendAsync_End(HttpClient, "SendAsync", new TaskCompletionSource<HttpResponseMessage>().Task);
+            }
+
+            Assert.True(Task.Run(TraceFolder.EndRequest).Wait(TimeSpan.FromSeconds(90)));
+            Assert.NotNull(TraceFolder.FindTrace(requestId));
         }
 
         [Fact]

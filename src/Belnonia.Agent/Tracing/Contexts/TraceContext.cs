@@ -456,7 +456,7 @@ namespace Belnonia.Agent.Tracing.Contexts
                         if (task != null && !task.IsCompleted)
                         {
                             AgentLog.Debug("Waiting for Task that was not completed");
-                            Task.WaitAny(new[] { task }, toWait.Subtract(DateTime.UtcNow));
+                            Task.WaitAny(new[] { task }, TimeSpan.FromTicks(Math.Max(0, toWait.Subtract(DateTime.UtcNow).Ticks)));
                         }
                     }
                 }
