@@ -66,7 +66,7 @@ namespace Belnonia.Agent
 				String source = parts[0];
 
 				//test the first directory
-				String assemblyPath = _searchPath + "\\" + source + ".dll";
+				String assemblyPath = Path.Combine(_searchPath, source + ".dll");
 				if (File.Exists(assemblyPath))
 				{
 					AgentLog.Debug("CurrentDomain_AssemblyResolve Found assembly at " + assemblyPath);

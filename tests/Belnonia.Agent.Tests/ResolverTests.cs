@@ -45,8 +45,7 @@ namespace Belnonia.Agent.Tests
         }
 
         /// <summary>
-        /// A new search folder holding the named assemblies at the path the resolvers build,
-        /// <c>searchPath + "\\" + name + ".dll"</c>, which on Linux is a file beside the folder.
+        /// A new search folder holding the named assemblies, each as <c>name.dll</c>.
         /// </summary>
         private static string SearchFolder(params string[] assemblyNames)
         {
@@ -56,7 +55,7 @@ namespace Belnonia.Agent.Tests
             {
                 var builder = new PersistedAssemblyBuilder(new AssemblyName(name) { Version = new Version(1, 0, 0, 0) }, typeof(object).Assembly);
                 builder.DefineDynamicModule(name).DefineType(name + ".Probe", TypeAttributes.Public).CreateType();
-                builder.Save(folder + "\\" + name + ".dll");
+                builder.Save(Path.Combine(folder, name + ".dll"));
             }
 
             return folder;

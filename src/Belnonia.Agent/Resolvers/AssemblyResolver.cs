@@ -49,7 +49,7 @@ namespace Belnonia.Agent.Resolvers
 
                 var asmName = asmNameParts[0];
 
-                var asmPath = _searchPath + "\\" + asmName + ".dll";
+                var asmPath = Path.Combine(_searchPath, asmName + ".dll");
 
                 if (File.Exists(asmPath))
                 {
