@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Belnonia.Agent.Configuration;
+using Belnonia.Agent.Serialization;
+using Belnonia.Agent.Tracing;
 using Belnonia.Agent.Tracing.Contexts;
 using Belnonia.Agent.Wrappers;
+using Belnonia.Agent.Writers;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -22,6 +26,9 @@ namespace Belnonia.Agent.Tests
             try
             {
                 requestId = TraceFolder.BeginRequest();
+                // an earlier, longer spans file of the same request
+                Directory.CreateDirectory(spansFolder);
+                File.WriteAllText(Path.Combine(spansFolder, requestId + "_spans.json"), new string('x', 1 << 20));
                 GenericWrapper.InstrumentMethodBegin("Shop.Controllers.HomeController", "Index");
                 GenericWrapper.InstrumentMethodEnd("Shop.Controllers.HomeController", "Index");
                 TraceFolder.EndRequest();
@@ -37,6 +44,9 @@ namespace Belnonia.Agent.Tests
             var inner = spans.Single(s => (string)s["Call"] == "Shop.Controllers.HomeController.Index");
             Assert.Equal(TraceFolder.Hosting + ".ProcessRequestAsync", (string)inner["props"]["DEBUG_PARENT"]);
             Assert.Equal(2, spans.Count);
+
+            string written = WithSettings(null, () => new FileSystemSpanWriter(new JsonDotNetSerializer(), TraceFolder.Path).WriteAsync(requestId, new List<ISpan> { new Span("Shop.A.One") }).GetAwaiter().GetResult());
+            Assert.True(File.Exists(written));
         }
 
         [Fact]

@@ -70,7 +70,7 @@ namespace Belnonia.Agent.Writers
                 Directory.CreateDirectory(_path);
             }
 
-            if (AgentConfig.Settings.EnableDebugging)
+            if (AgentConfig.Settings?.EnableDebugging ?? false)
             {
                 foreach (ISpan x in obj)
                 {
@@ -86,7 +86,7 @@ namespace Belnonia.Agent.Writers
                 }
             }
 
-            using (FileStream fs = new FileStream(fullPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
+            using (FileStream fs = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.Read))
             using (StreamWriter sw = new StreamWriter(fs, Encoding.UTF8))
             {
                 // write a new line describing the event
