@@ -20,8 +20,12 @@ namespace Belnonia.Agent.Tests
             TraceFolder.Use();
             string folder = Path.Combine(TraceFolder.Path, "library-" + Guid.NewGuid().ToString("N"));
             string requestId = Guid.NewGuid().ToString();
+            // an earlier, longer trace file of the same id
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, requestId + ".json"), new string('x', 10000));
             CallContextManager.SetRequestId(requestId);
-            new BelnoniaTracer(AgentConfig.Settings, traceWriter: new FileSystemTraceWriter(new JsonDotNetSerializer(), folder)).Start();
+            var writer = new FileSystemTraceWriter(new JsonDotNetSerializer(), folder);
+            new BelnoniaTracer(AgentConfig.Settings, traceWriter: writer).Start();
             GenericWrapper.InstrumentMethodBegin("Shop.Jobs.Nightly", "Run");
             GenericWrapper.InstrumentMethodBegin("Shop.Jobs.Nightly", "Reindex");
             GenericWrapper.InstrumentMethodEnd("Shop.Jobs.Nightly", "Reindex");
@@ -32,6 +36,7 @@ namespace Belnonia.Agent.Tests
             Assert.Equal("Shop.Jobs.Nightly.Run", (string)trace["call"]);
             Assert.Equal(requestId, (string)trace["props"]["TRACE_ID"]);
             Assert.Equal("Shop.Jobs.Nightly.Reindex", (string)Assert.Single(trace["stacks"])["call"]);
+            Assert.Throws<ArgumentNullException>(() => writer.Write(requestId, null));
         }
 
         [Fact]

@@ -46,7 +46,7 @@ namespace Belnonia.Agent.Writers
         public ISerializer Serializer { get; }
 
         /// <inheritdoc />
-        public async void Write(string id, ITrace obj)
+        public void Write(string id, ITrace obj)
         {
             if (obj == null)
             {
@@ -67,7 +67,7 @@ namespace Belnonia.Agent.Writers
                 Directory.CreateDirectory(_path);
             }
 
-            using (FileStream fs = new FileStream(fullPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
+            using (FileStream fs = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.Read))
             using (StreamWriter sw = new StreamWriter(fs, Encoding.UTF8))
             {
                 // write a new line describing the event
