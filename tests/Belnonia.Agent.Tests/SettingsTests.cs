@@ -89,6 +89,24 @@ namespace Belnonia.Agent.Tests
             var trace = TraceFolder.FindTrace(requestId);
             Assert.Equal(new[] { "Shop.A.One", "Shop.A.Two", "Maximum Frame Count Reached - Trace Truncated" }, trace["stacks"].Select(f => (string)f["call"]));
             Assert.Equal("true", (string)trace["props"]["TRUNCATED"]);
+
+            // reached among the children of a top-level span, which keeps the children it has
+            string nestedId = WithSettings(new BelnoniaAgentSettings { MaximumFrameCount = 3 }, () =>
+            {
+                string id = TraceFolder.BeginRequest();
+                GenericWrapper.InstrumentMethodBegin("Shop.A", "Outer");
+                foreach (string method in new[] { "One", "Two", "Three", "Four" })
+                {
+                    GenericWrapper.InstrumentMethodBegin("Shop.A", method);
+                    GenericWrapper.InstrumentMethodEnd("Shop.A", method);
+                }
+                GenericWrapper.InstrumentMethodEnd("Shop.A", "Outer");
+                TraceFolder.EndRequest();
+                return id;
+            });
+            var stacks = TraceFolder.FindTrace(nestedId)["stacks"];
+            Assert.Equal(new[] { "Shop.A.Outer", "Maximum Frame Count Reached - Trace Truncated" }, stacks.Select(f => (string)f["call"]));
+            Assert.Equal(new[] { "Shop.A.One", "Shop.A.Two", "Shop.A.Three" }, stacks[0]["stacks"].Select(f => (string)f["call"]));
         }
 
         private static string WithSettings(BelnoniaAgentSettings settings, Func<string> request)

@@ -162,11 +162,15 @@ namespace Belnonia.Agent.Tracing.Converters
                         AgentLog.Debug($"TraceConverter Convert: {ctx.RequestId} - {span.Call} - Maximum Frame Count of {_settings.MaximumFrameCount} Reached, adding truncation frame");
                     }
 
-                    frame = new TraceFrame() { call = "Maximum Frame Count Reached - Trace Truncated" };
                     if (rootTrace.stacks == null)
                     {
                         rootTrace.stacks = new List<ITrace>();
                     }
+                    if (frame != null)
+                    {
+                        rootTrace.stacks.Add(frame);
+                    }
+                    frame = new TraceFrame() { call = "Maximum Frame Count Reached - Trace Truncated" };
                     rootTrace.stacks.Add(frame);
                     rootTrace.FrameCount += frame.FrameCount;
 
