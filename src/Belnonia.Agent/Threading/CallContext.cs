@@ -24,11 +24,11 @@ namespace Belnonia.Agent.Threading
             State.TryGetValue(name, out AsyncLocal<object> data) ? data.Value : null;
 
         /// <summary>
-        /// Frees the named data slot.
+        /// Frees the named data slot in the current call context; other flows keep their data.
         /// </summary>
         /// <param name="name">The name of the data slot to be freed.</param>
         public static void FreeNamedDataSlot(string name) =>
-            State.TryRemove(name, out _);
+            SetData(name, null);
 
     }
 
@@ -58,14 +58,14 @@ namespace Belnonia.Agent.Threading
             !string.IsNullOrEmpty(name) && State.TryGetValue(name, out AsyncLocal<T> data) && data != null ? data.Value : default;
 
         /// <summary>
-        /// Frees the named data slot.
+        /// Frees the named data slot in the current call context; other flows keep their data.
         /// </summary>
         /// <param name="name">The name of the data slot to be freed.</param>
         public static void FreeNamedDataSlot(string name)
         {
             if (!string.IsNullOrEmpty(name))
             {
-                State.TryRemove(name, out _);
+                SetData(name, default);
             }
         }
     }
