@@ -1,7 +1,7 @@
 using Belnonia.Agent.Configuration;
 using Belnonia.Agent.Logging;
 using Belnonia.Agent.Tracing;
-using Belnonia.Agent.Tracing.Props;
+using static Belnonia.Agent.Tracing.Props;
 using System;
 
 namespace Belnonia.Agent.Wrappers.Microsoft.Http
@@ -33,7 +33,7 @@ namespace Belnonia.Agent.Wrappers.Microsoft.Http
 			var span = base.EndSpan(obj);
 
 			// Note: Can't get obj.IsSuccessStatusCode because it uses deferred execution. Then we don't have the proper SpanId.
-			var statusCode = ((int)GetPropertyValueAsObject(obj, "StatusCode")).ToString();
+			var statusCode = obj == null ? null : ((int)GetPropertyValueAsObject(obj, "StatusCode")).ToString();
 			var method = GetPropertyValueAsString(GetPropertyValueAsObject(obj, "RequestMessage"), "Method");
 			var url = GetPropertyValueAsString(GetPropertyValueAsObject(obj, "RequestMessage"), "RequestUri");
 			Status.Set(span, statusCode);

@@ -1,7 +1,7 @@
 using Belnonia.Agent.Configuration;
 using Belnonia.Agent.Logging;
 using Belnonia.Agent.Tracing;
-using Belnonia.Agent.Tracing.Props;
+using static Belnonia.Agent.Tracing.Props;
 using System;
 
 namespace Belnonia.Agent.Wrappers.Microsoft.SqlClient
