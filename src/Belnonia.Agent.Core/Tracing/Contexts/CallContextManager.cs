@@ -144,7 +144,7 @@ namespace Belnonia.Agent.Tracing.Contexts
                 AgentLog.Debug($"CallContextManager ResetShouldUseTestingContext ({Thread.CurrentThread.ManagedThreadId}/{Process.GetCurrentProcess().Id})");
             }
 
-            CallContext<bool>.SetData(TraceTestingShouldUseTestingContextKey, true);
+            CallContext<bool>.SetData(TraceTestingShouldUseTestingContextKey, false);
         }
 
         public static void SetShouldUseTestingContext(bool val)
