@@ -182,7 +182,7 @@ namespace Belnonia.Agent.Tracing
 
         public static ITraceContext Finish()
         {
-            if (AgentConfig.Settings?.DisableTracing ?? false)
+            if (AgentConfig.Settings?.DisableTracing ?? true)
             {
                 return null;
             }
