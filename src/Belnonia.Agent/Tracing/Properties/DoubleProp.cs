@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Belnonia.Agent.Tracing.Properties
 {
@@ -30,7 +31,7 @@ namespace Belnonia.Agent.Tracing.Properties
             {
                 var value = container.props[Key];
 
-                if (!string.IsNullOrWhiteSpace(value) && double.TryParse(value, out double parsedValue))
+                if (!string.IsNullOrWhiteSpace(value) && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedValue))
                 {
                     propValue = parsedValue;
                     return true;
@@ -66,7 +67,7 @@ namespace Belnonia.Agent.Tracing.Properties
                 container.props = new Dictionary<string, string>();
             }
 
-            container.props[Key] = propValue.ToString();
+            container.props[Key] = propValue.ToString("R", CultureInfo.InvariantCulture);
         }
     }
 }
