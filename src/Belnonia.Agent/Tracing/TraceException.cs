@@ -16,14 +16,14 @@ namespace Belnonia.Agent.Tracing
         {
             var hashCode = 17;
 
-            hashCode = hashCode * 23 + CaughtBy?.GetHashCode() ?? 0;
-            hashCode = hashCode * 23 + Exception?.GetHashCode() ?? 0;
-            hashCode = hashCode * 23 + Message?.GetHashCode() ?? 0;
+            hashCode = hashCode * 23 + (CaughtBy?.GetHashCode() ?? 0);
+            hashCode = hashCode * 23 + (Exception?.GetHashCode() ?? 0);
+            hashCode = hashCode * 23 + (Message?.GetHashCode() ?? 0);
             hashCode = hashCode * 23 + Timestamp.GetHashCode();
 
             foreach(var frame in Frames)
             {
-                hashCode = hashCode * 23 + frame?.GetHashCode() ?? 0;
+                hashCode = hashCode * 23 + (frame?.GetHashCode() ?? 0);
             }
 
             return hashCode;
