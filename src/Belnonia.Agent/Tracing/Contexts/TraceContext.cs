@@ -262,28 +262,28 @@ namespace Belnonia.Agent.Tracing.Contexts
                         closed = foundByCall;
                     }
                 }
-            }
 
-            if (isClosed)
-            {
-                if (OpenSpanCount > 0)
+                if (isClosed)
                 {
-                    OpenSpanCount--;
-                }
+                    if (OpenSpanCount > 0)
+                    {
+                        OpenSpanCount--;
+                    }
 
-                if (_settings.EnableDebugging)
-                {
-                    Props.DebugOpenSpansCount.Set(closed, OpenSpanCount);
-                }
+                    if (_settings.EnableDebugging)
+                    {
+                        Props.DebugOpenSpansCount.Set(closed, OpenSpanCount);
+                    }
 
-                if (_lastOpenedSpan?.IsClosed == true)
-                {
-                    _lastOpenedSpan = GetLastOpenedSpan();
+                    if (_lastOpenedSpan?.IsClosed == true)
+                    {
+                        _lastOpenedSpan = GetLastOpenedSpan();
+                    }
                 }
-            }
-            else if (_settings.EnableDebugging)
-            {
-                AgentLog.Debug("TraceContext CloseSpan: failed to find span to close: " + RequestId + " - " + call);
+                else if (_settings.EnableDebugging)
+                {
+                    AgentLog.Debug("TraceContext CloseSpan: failed to find span to close: " + RequestId + " - " + call);
+                }
             }
 
 
