@@ -56,6 +56,7 @@ namespace Belnonia.Agent.Tests
             var http = new DefaultHttpContext();
             http.Request.Scheme = "https";
             http.Request.Host = new HostString("shop.example");
+            http.Request.PathBase = "/shop";
             http.Request.Path = "/cart/7";
             http.Request.Method = "POST";
 
@@ -72,9 +73,9 @@ namespace Belnonia.Agent.Tests
             var trace = TraceFolder.FindTrace(requestId);
             var props = trace["props"];
             Assert.Equal("shop.example", (string)props["HOST_NAME"]);
-            Assert.Equal("/cart/7", (string)props["APPLICATION_PATH"]);
+            Assert.Equal("/shop", (string)props["APPLICATION_PATH"]);
             Assert.Equal("POST", (string)props["METHOD"]);
-            Assert.Equal("https://shop.example/cart/7", (string)props["URL"]);
+            Assert.Equal("https://shop.example/shop/cart/7", (string)props["URL"]);
             Assert.Equal("201", (string)props["STATUS"]);
             Assert.Equal("Shop.Controllers.CartController.Add", (string)Assert.Single(trace["stacks"])["call"]);
         }

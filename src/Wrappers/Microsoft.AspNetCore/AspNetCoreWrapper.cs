@@ -164,12 +164,13 @@ namespace Belnonia.Agent.Wrappers.Microsoft.AspNetCore
                 HostName.Set(span, hostName);
 
                 var scheme = requestAccessor["Scheme"].ToString();
-                var appPath = requestAccessor["Path"].ToString();
+                var appPath = requestAccessor["PathBase"].ToString();
+                var path = requestAccessor["Path"].ToString();
                 var method = requestAccessor["Method"].ToString();
 
                 ApplicationPath.Set(span, appPath);
                 Method.Set(span, method);
-                Url.Set(span, scheme + "://" + hostName + appPath);
+                Url.Set(span, scheme + "://" + hostName + appPath + path);
 
                 var context = CallContextManager.GetContext();
                 if (context != null)
