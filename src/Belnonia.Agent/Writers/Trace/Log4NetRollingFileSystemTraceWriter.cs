@@ -96,7 +96,7 @@ namespace Belnonia.Agent.Writers
 
         private static ILog GetLogger(string appenderName, string path)
         {
-            ILog logger = LogManager.GetLogger(typeof(Log4NetRollingFileSystemTraceWriter));
+            ILog logger = LogManager.GetLogger(typeof(Log4NetRollingFileSystemTraceWriter).Assembly, typeof(Log4NetRollingFileSystemTraceWriter).FullName + "." + appenderName);
 
             // check for existing appender
             IAppender appender = GetAppender(logger.Logger.Repository, appenderName);
@@ -104,7 +104,8 @@ namespace Belnonia.Agent.Writers
             if (appender == null)
             {
                 appender = CreateAppender(appenderName, path);
-                BasicConfigurator.Configure(logger.Logger.Repository, appender);
+                ((log4net.Repository.Hierarchy.Logger)logger.Logger).AddAppender(appender);
+                logger.Logger.Repository.Configured = true;
             }
 
             return logger;
