@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using log4net;
 using log4net.Appender;
-using log4net.Config;
 using log4net.Core;
 using log4net.Layout;
 using Belnonia.Agent.Serialization;
