@@ -1,5 +1,4 @@
 using System;
-using Belnonia.Agent.FastMember;
 using Belnonia.Agent.Tracing;
 
 namespace Belnonia.Agent.Wrappers

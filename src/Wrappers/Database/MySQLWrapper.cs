@@ -1,7 +1,7 @@
 using System;
 using Belnonia.Agent.Logging;
 using static Belnonia.Agent.Tracing.Props;
-using Belnonia.Agent.FastMember;
+using FastMember;
 
 namespace Belnonia.Agent.Wrappers.Database
 {

@@ -5,7 +5,7 @@ using Belnonia.Agent.Tracing.Contexts;
 using static Belnonia.Agent.Tracing.Props;
 using Belnonia.Agent.Wrappers;
 using System;
-using Belnonia.Agent.FastMember;
+using FastMember;
 using System.Threading.Tasks;
 
 namespace Belnonia.Agent.Wrappers.Microsoft.AspNetCore

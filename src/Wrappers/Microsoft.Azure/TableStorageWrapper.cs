@@ -1,4 +1,4 @@
-using Belnonia.Agent.FastMember;
+using FastMember;
 using Belnonia.Agent.Logging;
 using static Belnonia.Agent.Tracing.Props;
 using Belnonia.Agent.Wrappers;

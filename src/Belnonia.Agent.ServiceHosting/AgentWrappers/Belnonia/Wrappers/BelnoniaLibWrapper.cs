@@ -1,6 +1,5 @@
 using System;
 using Belnonia.Agent.Configuration;
-using Belnonia.Agent.FastMember;
 using Belnonia.Agent.Tracing;
 using Belnonia.Agent.Tracing.Contexts;
 using Belnonia.Agent.Logging;

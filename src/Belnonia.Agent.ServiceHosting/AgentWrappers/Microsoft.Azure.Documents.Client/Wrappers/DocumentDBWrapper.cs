@@ -1,4 +1,3 @@
-using Belnonia.Agent.FastMember;
 using Belnonia.Agent.Tracing;
 using System;
 

@@ -1,5 +1,5 @@
 using System;
-using Belnonia.Agent.FastMember;
+using FastMember;
 using Belnonia.Agent.Tracing;
 using Belnonia.Agent.Configuration;
 

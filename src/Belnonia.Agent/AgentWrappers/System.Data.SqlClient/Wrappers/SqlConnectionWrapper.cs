@@ -1,4 +1,4 @@
-using Belnonia.Agent.FastMember;
+using FastMember;
 using Belnonia.Agent.Tracing;
 using System;
 

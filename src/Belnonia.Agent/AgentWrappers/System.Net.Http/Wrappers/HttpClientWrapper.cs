@@ -1,6 +1,6 @@
 using System;
 using System.Reflection;
-using Belnonia.Agent.FastMember;
+using FastMember;
 using Belnonia.Agent.Reflection;
 using Belnonia.Agent.Tracing;
 using Belnonia.Agent.Tracing.Contexts;
