@@ -34,7 +34,7 @@ namespace Belnonia.Agent.Tracing
 
         public string GetTraceId()
         {
-            var traceId = (string)null;
+            string traceId;
 
             if (Props.TraceId.TryGet(this, out traceId))
             {
