@@ -355,10 +355,10 @@ namespace Belnonia.Agent.Tracing.Converters
                 Props.ApplicationEnvironment.Set(frame, env);
             }
 
-            var fsparth = CallContextManager.Get(Props.ApplicationFileSystemPath.Key);
-            if (!string.IsNullOrWhiteSpace(fsparth))
+            var fileSystemPath = CallContextManager.Get(Props.ApplicationFileSystemPath.Key);
+            if (!string.IsNullOrWhiteSpace(fileSystemPath))
             {
-                Props.ApplicationFileSystemPath.Set(frame, fsparth);
+                Props.ApplicationFileSystemPath.Set(frame, fileSystemPath);
             }
 
             var traceTarget = CallContextManager.Get(Props.TraceTarget.Key);
