@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Belnonia.Agent.Configuration;
+using Belnonia.Agent.Constants;
 using Belnonia.Agent.Enums;
 using Belnonia.Agent.Logging;
 using Belnonia.Agent.Resolvers;
@@ -550,7 +551,7 @@ namespace Belnonia.Agent.Tracing.Contexts
         private void SetRootSpanProperties(IPropertyContainer span)
         {
             Props.TraceSource.Set(span, TraceSourceType.DOTNETCORE.ToString());
-            Props.Category.Set(span, "DotNetCore");
+            Props.Category.Set(span, StringConstants.DotNetCoreSourceTypeTitleCase);
             Props.OsType.Set(span, _platformType.ToString());
             Props.ProcessId.Set(span, _processId);
             Props.ThreadId.Set(span, System.Threading.Thread.CurrentThread.ManagedThreadId.ToString());
